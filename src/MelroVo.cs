@@ -30,10 +30,9 @@ namespace TalneVia
             }
         }
         /// <summary>
-        /// This list starts with two null slots. With two inputers the count already matches, so
-        /// the fill loop in DataProcessingStep never runs and the entries stay null.
+        /// Filled from the Inputers by the first run of step 0; later runs reuse it.
         /// </summary>
-        private List<NovelInstance> m_oriImageInstList = new List<NovelInstance>() { null, null };
+        private List<NovelInstance> m_oriImageInstList = new List<NovelInstance>();
         public List<NovelInstance> OriImageInstList
         {
             get { return m_oriImageInstList; }

@@ -1,8 +1,6 @@
-using FusionView4AC;
 using NovelGeneralCreatorNS;
 using NovelImageObjectNS;
 using NovelProtocolInterface;
-using QCEvalWindow;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
