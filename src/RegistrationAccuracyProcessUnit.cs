@@ -7,6 +7,7 @@ using NovelImageObjectNS;
 using NovelProtocolInterface;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -88,11 +89,11 @@ namespace TalneVia
             Dictionary<string, string> values = TomoReconParam2Proto.ReadTemplateValues();
             string strValue;
             if (values.TryGetValue("XThre", out strValue))
-                m_rstAccuracyResults.fXThre = Convert.ToSingle(strValue, System.Globalization.CultureInfo.InvariantCulture);
+                m_rstAccuracyResults.fXThre = Convert.ToSingle(strValue, CultureInfo.InvariantCulture);
             if (values.TryGetValue("YThre", out strValue))
-                m_rstAccuracyResults.fYThre = Convert.ToSingle(strValue, System.Globalization.CultureInfo.InvariantCulture);
+                m_rstAccuracyResults.fYThre = Convert.ToSingle(strValue, CultureInfo.InvariantCulture);
             if (values.TryGetValue("ZThre", out strValue))
-                m_rstAccuracyResults.fZThre = Convert.ToSingle(strValue, System.Globalization.CultureInfo.InvariantCulture);
+                m_rstAccuracyResults.fZThre = Convert.ToSingle(strValue, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
