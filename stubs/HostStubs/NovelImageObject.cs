@@ -110,7 +110,7 @@ namespace NovelImageObjectNS
 
         public static NovelStudyTree Instance() { return s_instance; }
 
-        /// <summary>Opens one file as one instance, adds it to its series and to instList.</summary>
+        /// <summary>Opens one file as one instance, adds it to its series (unless held already) and to instList.</summary>
         public bool OpenDicomFile(string strFilePath, ref List<NovelInstance> instList)
         {
             if (!File.Exists(strFilePath))
@@ -126,8 +126,16 @@ namespace NovelImageObjectNS
                 {
                     m_series[strSeriesUID] = series = new NovelSeries();
                 }
-                inst.ParentImageContainer = series;
-                series._SubImageContainers.Add(inst);
+                // As the host's tree: a file already held is not added again, and a series stays in instance-number order.
+                NovelInstance held = series._SubImageContainers.OfType<NovelInstance>()
+                    .FirstOrDefault(i => i.DcmFileObj.Dataset.GetString(0x00080018) == dataset.GetString(0x00080018));
+                if (held == null)
+                {
+                    inst.ParentImageContainer = series;
+                    series._SubImageContainers.Insert(
+                        series._SubImageContainers.Count(c => (c as NovelInstance)?.InstanceNumber <= inst.InstanceNumber), inst);
+                }
+                inst = held ?? inst;
             }
             (instList ??= new List<NovelInstance>()).Add(inst);
             return true;

@@ -57,8 +57,8 @@ namespace TalneVia.Tests
         [InlineData(true, new[] { 3, 2, 1 })]
         public void CtSlicesAndCentreFollowTheSliceDirection(bool bInvert, int[] expectedOrder)
         {
-            // Opened out of order; z rises with the instance number, or falls against the orientation's normal.
-            List<NovelInstance> series = bInvert ? TestImages.CtSeries((2, 13), (1, 16), (3, 10)) : TestImages.CtSeries((2, 13), (1, 10), (3, 16));
+            // Opened in reverse order; z rises with the instance number, or falls against the orientation's normal.
+            List<NovelInstance> series = bInvert ? TestImages.CtSeries((3, 10), (2, 13), (1, 16)) : TestImages.CtSeries((3, 16), (2, 13), (1, 10));
             Assert.Equal(bInvert, ImageCenerPos.IsInvertZCT(series[0]));
 
             var lph = new List<NovelInstance>();
