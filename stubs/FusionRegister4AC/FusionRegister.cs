@@ -25,7 +25,7 @@ namespace FusionRegister4AC
     {
         public static Novel3DVolumeModel createCTVolume(NovelSeries seriesCT, bool bIsMPH)
         {
-            var slices = seriesCT._SubImageContainers.OfType<NovelInstance>().OrderBy(i => i.InstanceNumber).ToList();
+            var slices = seriesCT._SubImageContainers.OfType<NovelInstance>().ToList();
             NovelInstance first = slices[0];
             return new Novel3DVolumeModel
             {
