@@ -1,6 +1,7 @@
 using FusionRegister4AC;
 using NovelImageObjectNS;
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using Utils2020;
@@ -45,7 +46,7 @@ namespace TalneVia
                         //FusionBasic由3DModel创建体数据
                         //根据配准矩阵计算SPECT图变化
                         string[] sSpectOrigin = reconedSpect.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
-                        double[] reconSPECTOrigin = new double[] { Convert.ToDouble(sSpectOrigin[0]), Convert.ToDouble(sSpectOrigin[1]), Convert.ToDouble(sSpectOrigin[2]) };
+                        double[] reconSPECTOrigin = new double[] { Convert.ToDouble(sSpectOrigin[0], CultureInfo.InvariantCulture), Convert.ToDouble(sSpectOrigin[1], CultureInfo.InvariantCulture), Convert.ToDouble(sSpectOrigin[2], CultureInfo.InvariantCulture) };
                         // The first and second PixelSpacing values are swapped here so the order
                         // becomes x, y, with slice thickness as z.
                         double[] reconSPECTSpacing = new double[] { reconedSpect.PixelSpacing[1], //注:需要对换，内部使用

@@ -3,6 +3,7 @@ using NovelImageObjectNS;
 using NovelMedicalPlatformConfigNS;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -132,7 +133,7 @@ namespace TalneVia
                 {
                     firstInstanceNumber = Convert.ToInt32(ins.InstanceNumber);
                     string[] tempStr = ins.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
-                    firstSliceThickness = Convert.ToSingle(tempStr[2]); //定位信息
+                    firstSliceThickness = Convert.ToSingle(tempStr[2], CultureInfo.InvariantCulture); //定位信息
                 }
             }
             //求pos 1号单元对左边(0,0,0)的坐标
@@ -149,8 +150,8 @@ namespace TalneVia
 
             if ((null != strPosArr) && (strPosArr.Length >= 3))
             {
-                float tempV1 = Convert.ToSingle(strPosArr[0]);
-                float tempV2 = Convert.ToSingle(strPosArr[1]);
+                float tempV1 = Convert.ToSingle(strPosArr[0], CultureInfo.InvariantCulture);
+                float tempV2 = Convert.ToSingle(strPosArr[1], CultureInfo.InvariantCulture);
                 float tempV3 = firstSliceThickness; //修改为第一切面位置
                 //求体的中心
                 float initV1 = (XDimSize - 1) * XSpacing * 0.5f;
@@ -211,8 +212,8 @@ namespace TalneVia
             string[] strOrientationArr = inst.DcmFileObj.fodicomImagePlaneModule.GetImageOrientationPatient();
             if ( (null != strOrientationArr) && (strOrientationArr.Count() == 6) ) //选择为x,y轴
             {
-                float[] axisX = new float[3] { Convert.ToSingle(strOrientationArr[0]),Convert.ToSingle(strOrientationArr[1]), Convert.ToSingle(strOrientationArr[2]) };
-                float[] axisY = new float[3] { Convert.ToSingle(strOrientationArr[3]), Convert.ToSingle(strOrientationArr[4]), Convert.ToSingle(strOrientationArr[5]) };
+                float[] axisX = new float[3] { Convert.ToSingle(strOrientationArr[0], CultureInfo.InvariantCulture),Convert.ToSingle(strOrientationArr[1], CultureInfo.InvariantCulture), Convert.ToSingle(strOrientationArr[2], CultureInfo.InvariantCulture) };
+                float[] axisY = new float[3] { Convert.ToSingle(strOrientationArr[3], CultureInfo.InvariantCulture), Convert.ToSingle(strOrientationArr[4], CultureInfo.InvariantCulture), Convert.ToSingle(strOrientationArr[5], CultureInfo.InvariantCulture) };
                 // This is the cross product of the row and column direction cosines, which gives
                 // the slice normal implied by the orientation.
                 ZCTAxis = new float[3] { axisX[1] * axisY[2] - axisX[2] * axisY[1],
@@ -227,9 +228,9 @@ namespace TalneVia
             {
                 string[] strPosArr = (inst.ParentImageContainer._SubImageContainers[0] as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
                 string[] strPosArr1 = (inst.ParentImageContainer._SubImageContainers.Last() as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
-                float tempx = Convert.ToSingle(strPosArr1[0]) - Convert.ToSingle(strPosArr[0]);
-                float tempy = Convert.ToSingle(strPosArr1[1]) - Convert.ToSingle(strPosArr[1]);
-                float tempz = Convert.ToSingle(strPosArr1[2]) - Convert.ToSingle(strPosArr[2]);
+                float tempx = Convert.ToSingle(strPosArr1[0], CultureInfo.InvariantCulture) - Convert.ToSingle(strPosArr[0], CultureInfo.InvariantCulture);
+                float tempy = Convert.ToSingle(strPosArr1[1], CultureInfo.InvariantCulture) - Convert.ToSingle(strPosArr[1], CultureInfo.InvariantCulture);
+                float tempz = Convert.ToSingle(strPosArr1[2], CultureInfo.InvariantCulture) - Convert.ToSingle(strPosArr[2], CultureInfo.InvariantCulture);
                 // If the first and last slice positions are equal, length is 0 and the division
                 // gives NaN. The test below then fails, so the result is not inverted.
                 float length = Convert.ToSingle(Math.Sqrt(Math.Pow(tempx, 2) + Math.Pow(tempy, 2) + Math.Pow(tempz, 2)));
@@ -337,7 +338,7 @@ namespace TalneVia
                 bResult = true;
                 for (int i = 0; i < 16; i++ )
                 {
-                    fRegistMatrix[i] = Convert.ToSingle(strParamArr[i]);
+                    fRegistMatrix[i] = Convert.ToSingle(strParamArr[i], CultureInfo.InvariantCulture);
                 }
                 return bResult;
             }
@@ -495,7 +496,7 @@ namespace TalneVia
                         }
                         for (int i = 0; i < strVec.Count() && offset < 16; i++)
                         {
-                            fRegistMatrix[offset++] = Convert.ToSingle(strVec[i].Trim(' '));
+                            fRegistMatrix[offset++] = Convert.ToSingle(strVec[i].Trim(' '), CultureInfo.InvariantCulture);
                         }
                     }
                 }

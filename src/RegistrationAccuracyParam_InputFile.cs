@@ -5,6 +5,7 @@ using Algorithms_NEMA;
 using System.Windows;
 using TomoRecon;
 using System.Text;
+using System.Globalization;
 
 namespace TalneVia
 {
@@ -138,26 +139,24 @@ namespace TalneVia
                                         sw.Write(param.nSpectYSize);
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_SpectPixelSizeX:
-                                        // Formatting uses the current culture, so the decimal
-                                        // separator follows the machine settings. For example, 2.5
-                                        // is written as "2.500000000" under a culture that uses a
-                                        // dot.
-                                        sw.Write(string.Format("{0:F9}", param.fSpectPixelSizeX));
+                                        // Formatting uses the invariant culture, so 2.5 is
+                                        // written as "2.500000000" whatever the machine settings.
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSpectPixelSizeX));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_SpectPixelSizeY:
-                                        sw.Write(string.Format("{0:F9}", param.fSpectPixelSizeY));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSpectPixelSizeY));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_SpectPixelSizeZ:
-                                        sw.Write(string.Format("{0:F9}", param.fSpectPixelSizeZ));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSpectPixelSizeZ));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_SpectCenterX:
-                                        sw.Write(string.Format("{0:F9}", param.fSpectCenterX));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSpectCenterX));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_SpectCenterY:
-                                        sw.Write(string.Format("{0:F9}", param.fSpectCenterY));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSpectCenterY));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_SpectCenterZ:
-                                        sw.Write(string.Format("{0:F9}", param.fSpectCenterZ));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSpectCenterZ));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_RawCTDataPath:
                                         sw.Write(param.strRawCTDataPath);
@@ -175,22 +174,22 @@ namespace TalneVia
                                         sw.Write(param.nCTYSize);
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_CTPixelSizeX:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPixelSizeX));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPixelSizeX));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_CTPixelSizeY:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPixelSizeY));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPixelSizeY));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_CTPixelSizeZ:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPixelSizeZ));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPixelSizeZ));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_CTCenterX:
-                                        sw.Write(string.Format("{0:F9}", param.fCTCenterX));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTCenterX));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_CTCenterY:
-                                        sw.Write(string.Format("{0:F9}", param.fCTCenterY));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTCenterY));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_CTCenterZ:
-                                        sw.Write(string.Format("{0:F9}", param.fCTCenterZ));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTCenterZ));
                                         break;
                                     case RstAccuracy_Setting.RstAccuracy_RegistMatrixName:
                                         sw.Write(param.strRegistMatrixName);

@@ -195,7 +195,7 @@ namespace TalneVia
                     z = Convert.ToSingle(utils.getSliceThickness(reconedInst))
                 };
                 string[] strSpectPos = reconedInst.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
-                ImagePosition spectPos = new ImagePosition { x = Convert.ToSingle(strSpectPos[0]), y = Convert.ToSingle(strSpectPos[1]), z = Convert.ToSingle(strSpectPos[2]) };
+                ImagePosition spectPos = new ImagePosition { x = Convert.ToSingle(strSpectPos[0], CultureInfo.InvariantCulture), y = Convert.ToSingle(strSpectPos[1], CultureInfo.InvariantCulture), z = Convert.ToSingle(strSpectPos[2], CultureInfo.InvariantCulture) };
                 ImageCenter spectCenter = new ImageCenter();
                 if (!ImageCenerPos.GetSpectImageCenterPos(ref spectPos, ref spectCenter, spectDim, spectVoxel, fRegistMatrix))
                 {
@@ -241,7 +241,7 @@ namespace TalneVia
                 File.WriteAllBytes(param.strRawSPECTDataPath, MemoryMarshal.AsBytes(fRegistSpectData.AsSpan()).ToArray());
                 File.WriteAllBytes(param.strRawCTDataPath, MemoryMarshal.AsBytes(ctLPHSlices.SelectMany(inst => inst.GetPixelData()).ToArray().AsSpan()).ToArray());
                 // Four lines of four comma-separated values, row by row.
-                File.WriteAllLines(param.strRegistMatrixName, Enumerable.Range(0, 4).Select(row => string.Join(",", fRegistMatrix.Skip(4 * row).Take(4))));
+                File.WriteAllLines(param.strRegistMatrixName, Enumerable.Range(0, 4).Select(row => string.Join(",", fRegistMatrix.Skip(4 * row).Take(4).Select(v => v.ToString(CultureInfo.InvariantCulture)))));
 
                 string strParamFile = Path.Combine(m_strPartialReconPath, "SPECT_CT_RegistrationAccuracy.par");
                 if (!RegistrationAccuracyParam_InputFile.SaveRstAccuracy_InputFile(strParamFile, param))

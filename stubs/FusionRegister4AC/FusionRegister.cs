@@ -4,6 +4,7 @@
 using Novel3DModel;
 using NovelImageObjectNS;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
 using Utils2020;
@@ -30,7 +31,7 @@ namespace FusionRegister4AC
             return new Novel3DVolumeModel
             {
                 Dim = new[] { first.Width, first.Height, slices.Count },
-                Origin = first.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient().Select(Convert.ToDouble).ToArray(),
+                Origin = first.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient().Select(v => Convert.ToDouble(v, CultureInfo.InvariantCulture)).ToArray(),
                 Spacing = new[] { first.PixelSpacing[1], first.PixelSpacing[0], utils.getSliceThickness(seriesCT) },
                 Voxels = slices.SelectMany(i => i.GetPixelData()).ToArray()
             };

@@ -4,6 +4,7 @@
 // dense objects in the CT volume) and returns their distance along each axis, in mm.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -13,7 +14,7 @@ namespace Algorithms_NEMA
     {
         public static bool Run(string strParamFile, ref float fXDiff, ref float fYDiff, ref float fZDiff)
         {
-            // Lines "Key:= value;", numbers in the current culture as the parameter file writes them.
+            // Lines "Key:= value;", numbers with a dot as the decimal separator.
             var values = new Dictionary<string, string>();
             foreach (string line in File.ReadLines(strParamFile).Where(l => l.Contains(":=")))
             {
@@ -35,8 +36,8 @@ namespace Algorithms_NEMA
                                          string strXKey, string strYKey, string strZKey, string strPrefix)
         {
             int[] dim = { Convert.ToInt32(values[strXKey]), Convert.ToInt32(values[strYKey]), Convert.ToInt32(values[strZKey]) };
-            double[] size = "XYZ".Select(a => Convert.ToDouble(values[strPrefix + "PixelSize" + a])).ToArray();
-            double[] center = "XYZ".Select(a => Convert.ToDouble(values[strPrefix + "Center" + a])).ToArray();
+            double[] size = "XYZ".Select(a => Convert.ToDouble(values[strPrefix + "PixelSize" + a], CultureInfo.InvariantCulture)).ToArray();
+            double[] center = "XYZ".Select(a => Convert.ToDouble(values[strPrefix + "Center" + a], CultureInfo.InvariantCulture)).ToArray();
             byte[] raw = File.ReadAllBytes(values[strPathKey]);
             int nOffset = Convert.ToInt32(values[strOffsetKey]);
             float[] voxels = new float[dim[0] * dim[1] * dim[2]];

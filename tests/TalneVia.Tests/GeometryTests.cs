@@ -1,5 +1,6 @@
 using NovelImageObjectNS;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -83,6 +84,33 @@ namespace TalneVia.Tests
             // HEGP, 360 degrees: line "2,H,HEGP", X, Y and Z written as columns.
             Assert.True(ImageCenerPos.GetRegistMatrix(ref matrix, TestImages.Open(TestImages.Projection("HEGP"))));
             Assert.Equal(new[] { 0.9998f, 0.0175f, 0, 1.2f, -0.0175f, 0.9998f, 0, -1.5f, 0, 0, 1, 3.1f, 0, 0, 0, 1 }, matrix);
+        }
+
+        [Fact]
+        public void DicomDecimalsReadTheSameOnACommaDecimalMachine()
+        {
+            List<NovelInstance> series = TestImages.CtSeries((1, 10.5), (2, 13.5), (3, 16.5));
+            NovelInstance proj = TestImages.Open(TestImages.Projection("LEHR").Set(0x00111010, "DS", string.Join("\\", Enumerable.Range(1, 16).Select(v => v + ".5"))));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+            commaCulture.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = commaCulture;
+            try
+            {
+                ImagePosition pos = null;
+                ImageCenter center = null;
+                Assert.True(ImageCenerPos.GetCTImageCenterPos(ref pos, ref center, new ImageDim(), new ImageVoxelSize(), series[0]));
+                Assert.Equal((10.5f, 13.5f), (pos.z, center.z));
+
+                float[] matrix = null;
+                Assert.True(ImageCenerPos.GetRegistMatrix(ref matrix, proj));
+                Assert.Equal(Enumerable.Range(1, 16).Select(v => v + 0.5f), matrix);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
