@@ -53,7 +53,7 @@ namespace TalneVia
             // The duration comes from the image module first, then from the first rotation item.
             // If neither has it, the method throws instead of returning false.
             string strAcqTimes = inst?.nMImageModule?.ActualFrameDuration?.Trim('\0', ' ');
-            if (null == strAcqTimes)
+            if (string.IsNullOrEmpty(strAcqTimes))
             {
                 if (inst?.nMTomoAcquisitionModule?.listRotationInfoItemSQ?.Count > 0)
                 {
@@ -62,7 +62,7 @@ namespace TalneVia
             }
 
             //某些修改设备不能存储FrameDuration 需要特殊处理
-            if (null == strAcqTimes)
+            if (string.IsNullOrEmpty(strAcqTimes))
             {
                 throw new Exception("Failed to retrieve actual frame duration in current inst");
             }

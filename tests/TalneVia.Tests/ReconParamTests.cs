@@ -24,6 +24,11 @@ namespace TalneVia.Tests
             Assert.Equal(Enumerable.Range(0, 32).Select(k => k * 11.25), proto.ReconParam.MotorValues.Select(m => m.AcqPos[0]));
             Assert.Equal(20000, proto.ReconParam.AcqTimeMS);
             Assert.Equal(0, proto.ReconParam.NTimeSlice);
+
+            // An image-module duration that is present but empty falls back to the rotation's too.
+            proto = null;
+            Assert.True(MPHReconUnit.PrepareMPHReconParam(ref proto, ref strPath, TestImages.Open(TestImages.Projection("MPH").Set(0x00181242, "IS", ""))));
+            Assert.Equal(20000, proto.ReconParam.AcqTimeMS);
         }
 
         [Fact]
