@@ -70,8 +70,11 @@ namespace TalneVia
                         left_point_arr[3] = 1;
                         //得到CT图片的左乘点
                         left_points.SetArray(left_point_arr);
-                        left_points = invertMatrix * left_points;
-                        left_points.GetArray(out left_point_arr);
+                        using (MatExpr product = invertMatrix * left_points)
+                        using (Mat productMat = product.ToMat())
+                        {
+                            productMat.GetArray(out left_point_arr);
+                        }
                         //将PET图坐标点的左乘坐标拷贝到regist_point中维坐标点进行下一步转换
                         float[] left_point = new float[4];
                         float[] right_points = new float[4];
@@ -103,6 +106,9 @@ namespace TalneVia
                     }
                 }
             }
+            left_points.Dispose();
+            invertMatrix.Dispose();
+            right_point.Dispose();
             return true;
         }
     }
