@@ -20,12 +20,11 @@ namespace TalneVia
         //通过类名创建实例对象
         public object CreateObject(string strClassName)
         {
-            object obj = null;;
+            object obj = null;
             switch (strClassName)
             {
                 case "MelroVo":
-                    NovelGeneralActivity.NovelGeneralActivity act = new MelroVo();
-                    obj = act;
+                    obj = new MelroVo();
                     break;
             }
             return obj;

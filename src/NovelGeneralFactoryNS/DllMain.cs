@@ -11,8 +11,7 @@ namespace NovelGeneralFactoryNS
         /// </summary>
         public INovelGeneralCreator CreateGFCreator()
         {
-            INovelGeneralCreator result = new TalneVia.NovelGFCreator();
-            return result;
+            return new TalneVia.NovelGFCreator();
         }
     }
 }
