@@ -119,8 +119,8 @@ namespace TalneVia
             float[] registMatrix = new float[16] { 1, 0, 0, 0,0, 1, 0, 0,0,0,1,0, 0, 0, 0, 1 };
             // The huge starting values make sure the first instance with a number below 1000000
             // replaces them. Only the z of the lowest-numbered slice is kept.
-            float firstSliceThickness = 1000000;
-            Int32 firstInstanceNumber = Convert.ToInt32(1000000);
+            float firstSlicePositionZ = 1000000;
+            Int32 firstInstanceNumber = 1000000;
             foreach (NovelImageContainer imgObj in inst.ParentImageContainer._SubImageContainers)
             {
                 NovelInstance ins = imgObj as NovelInstance;
@@ -133,7 +133,7 @@ namespace TalneVia
                 {
                     firstInstanceNumber = Convert.ToInt32(ins.InstanceNumber);
                     string[] tempStr = ins.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
-                    firstSliceThickness = Convert.ToSingle(tempStr[2], CultureInfo.InvariantCulture); //定位信息
+                    firstSlicePositionZ = Convert.ToSingle(tempStr[2], CultureInfo.InvariantCulture); //定位信息
                 }
             }
             //求pos 1号单元对左边(0,0,0)的坐标
@@ -152,14 +152,13 @@ namespace TalneVia
             {
                 float tempV1 = Convert.ToSingle(strPosArr[0], CultureInfo.InvariantCulture);
                 float tempV2 = Convert.ToSingle(strPosArr[1], CultureInfo.InvariantCulture);
-                float tempV3 = firstSliceThickness; //修改为第一切面位置
+                float tempV3 = firstSlicePositionZ; //修改为第一切面位置
                 //求体的中心
                 float initV1 = (XDimSize - 1) * XSpacing * 0.5f;
                 float initV2 = (YDimSize - 1) * YSpacing * 0.5f;
                 float initV3 = (ZDimSize - 1) * ZSpacing * 0.5f;
 
                 //求pixel数据的center坐标由物理中心第一帧偏移initV3
-                float[] orientation = new float[] { registMatrix[2], registMatrix[6], registMatrix[10] };
                 // When slices run against the orientation normal, the z offset is negated. pos.z
                 // then subtracts its absolute value, so the position always sits below the centre
                 // in z.
@@ -172,7 +171,7 @@ namespace TalneVia
                 float centerV3 = tempV3 + initV1 * registMatrix[8] + initV2 * registMatrix[9] + initV3 * registMatrix[10];
                 pos.x = centerV1 - initV1;
                 pos.y = centerV2 - initV2;
-                pos.z = (float)(centerV3 - Math.Abs(initV3));
+                pos.z = centerV3 - Math.Abs(initV3);
                 //以单元中心点定义，并非中心矩阵
                 center.x = centerV1;
                 center.y = centerV2;
@@ -239,12 +238,7 @@ namespace TalneVia
                 Zct[1] = tempy / length;
                 Zct[2] = tempz / length;
 
-                float[] Zcamera = new float[3];
-
-                Zcamera[0] = ZCTAxis[0];
-                Zcamera[1] = ZCTAxis[1];
-                Zcamera[2] = ZCTAxis[2];
-                if (Math.Abs(Zct[2] + Zcamera[2]) < 1e-6)
+                if (Math.Abs(Zct[2] + ZCTAxis[2]) < 1e-6)
                 {
                     bIsInvertZCT = true;
                 }
