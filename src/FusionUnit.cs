@@ -75,15 +75,6 @@ namespace TalneVia
                         {
                             productMat.GetArray(out left_point_arr);
                         }
-                        //将PET图坐标点的左乘坐标拷贝到regist_point中维坐标点进行下一步转换
-                        float[] left_point = new float[4];
-                        float[] right_points = new float[4];
-                        for (int j = 0; j < 4; j++)
-                        {
-                            //regist_point 的坐标图的实际坐标，并非体素计数起始点坐标
-                            left_point[j] = left_point_arr[j];  //CT对应的等效点坐标
-                            right_points[j] = right_point_arr[j]; //SPECT图的中心点坐标
-                        }
                         //计算regist_point 的对应数据矩阵坐标
                         regist_point_arr[0] = (left_point_arr[0] - center.x) / spacingx + nwidth / 2f;
                         regist_point_arr[1] = (left_point_arr[1] - center.y) / spacingy + nheight / 2f;
