@@ -117,13 +117,13 @@ namespace TalneVia
             }
             param.FilterParam.NOrigDataType = 1;//always unsigned short
             param.FilterParam.NOrigDataOffSet = 0; //start address defines as 0
-            param.FilterParam.NXDimSize = (Int32)inst.Width;
-            param.FilterParam.NYDimSize = (Int32)inst.Height;
+            param.FilterParam.NXDimSize = inst.Width;
+            param.FilterParam.NYDimSize = inst.Height;
             param.FilterParam.NZDimSize = nFrames;
-            param.FilterParam.FPixelSizeX = (Double)Convert.ToSingle(inst.PixelSpacing[1]);
-            param.FilterParam.FPixelSizeY = (Double)Convert.ToSingle(inst.PixelSpacing[0]);
+            param.FilterParam.FPixelSizeX = Convert.ToSingle(inst.PixelSpacing[1]);
+            param.FilterParam.FPixelSizeY = Convert.ToSingle(inst.PixelSpacing[0]);
             // Slice thickness is taken from PixelSpacing[0], not from a slice-thickness tag.
-            param.FilterParam.FSliceThickness = (Double)Convert.ToSingle(inst.PixelSpacing[0]);
+            param.FilterParam.FSliceThickness = Convert.ToSingle(inst.PixelSpacing[0]);
         }
 
     }
