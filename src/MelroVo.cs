@@ -184,7 +184,7 @@ namespace TalneVia
                     // tempInstList is passed by ref and is reused for each file. The accumulated
                     // list is what gets appended.
                     NovelStudyTree.Instance().OpenDicomFile(filePath, ref tempInstList);
-                    instRollList.AddRange(tempInstList.ToArray());
+                    instRollList.AddRange(tempInstList);
                 }
                 // Several files may be opened, but only the first instance is used as the CT
                 // input.
