@@ -15,16 +15,16 @@ namespace TalneVia
         /// Returns the text between the first begin mark and the end mark after it, or an empty
         /// string when either mark is missing.
         /// </summary>
-        public static string MidStrEx(string sourse, string startstr, string endstr)
+        public static string MidStrEx(string source, string startstr, string endstr)
         {
-            int nStart = sourse.IndexOf(startstr);
+            int nStart = source.IndexOf(startstr);
             if (nStart < 0)
             {
                 return string.Empty;
             }
             nStart += startstr.Length;
-            int nEnd = sourse.IndexOf(endstr, nStart);
-            return nEnd < 0 ? string.Empty : sourse.Substring(nStart, nEnd - nStart);
+            int nEnd = source.IndexOf(endstr, nStart);
+            return nEnd < 0 ? string.Empty : source.Substring(nStart, nEnd - nStart);
         }
 
         /// <summary>
