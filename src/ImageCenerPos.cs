@@ -356,7 +356,6 @@ namespace TalneVia
                 return false;
             }
 
-            bool bResult = false;
             int flag = 0; 
             string collName = "H";
 
